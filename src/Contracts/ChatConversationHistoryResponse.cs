@@ -1,0 +1,6 @@
+namespace MiriMex.Chatbot.Contracts;
+
+public class ChatConversationHistoryResponse
+{
+    public List<ChatConversationSummary> Conversations { get; set; } = new();
+}

@@ -1,0 +1,6 @@
+namespace MiriMex.Chatbot.Contracts;
+
+public class ChatSessionInitRequest
+{
+    public int ChatbotId { get; set; }
+}
