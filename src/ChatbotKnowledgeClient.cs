@@ -14,7 +14,7 @@ public class ChatbotKnowledgeClient : IChatbotKnowledgeClient
     /// camelCase on write and case-insensitive on read, so request bodies match the API's JSON and
     /// responses bind whatever casing it sends.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
+    internal static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
     {
         PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase,
         PropertyNameCaseInsensitive = true,
@@ -229,7 +229,7 @@ public class ChatbotKnowledgeClient : IChatbotKnowledgeClient
     /// Every request gets the user's bearer token and the UnitId header; an empty token throws
     /// ArgumentException before anything is sent.
     /// </summary>
-    private static HttpRequestMessage CreateRequest(HttpMethod method, string relativeUrl, string userBearerToken, int unitId)
+    internal static HttpRequestMessage CreateRequest(HttpMethod method, string relativeUrl, string userBearerToken, int unitId)
     {
         var req = new HttpRequestMessage(method, relativeUrl);
         var token = NormalizeBearerToken(userBearerToken);
@@ -256,7 +256,7 @@ public class ChatbotKnowledgeClient : IChatbotKnowledgeClient
     /// else e.g. "ChatBot API returned 500 Internal Server Error."; the status code is kept on the
     /// exception.
     /// </summary>
-    private static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         if (response.IsSuccessStatusCode)
             return;
@@ -301,5 +301,5 @@ public class ChatbotKnowledgeClient : IChatbotKnowledgeClient
     /// The trailing slash matters: without it a relative path like "api/..." replaces the last
     /// segment of the base path instead of being appended to it.
     /// </summary>
-    private static string EnsureTrailingSlash(string url) => url.EndsWith('/') ? url : url + "/";
+    internal static string EnsureTrailingSlash(string url) => url.EndsWith('/') ? url : url + "/";
 }
