@@ -77,9 +77,8 @@ public class ChatbotKnowledgeClient : IChatbotKnowledgeClient
         using var request = CreateRequest(HttpMethod.Get, $"api/integration/knowledge-files?unitId={unitId}&chatbotId={chatbotId}", userBearerToken, unitId);
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
-        var list = await response.Content.ReadFromJsonAsync<List<KnowledgeFileResponse>>(JsonOptions, cancellationToken)
-                   ?? new List<KnowledgeFileResponse>();
-        return list;
+        return await response.Content.ReadFromJsonAsync<List<KnowledgeFileResponse>>(JsonOptions, cancellationToken)
+               ?? new List<KnowledgeFileResponse>();
     }
 
     public async Task<IntegrationJobStatusResponse> UploadBatchAsync(
