@@ -30,8 +30,8 @@ app.Use(async (context, next) =>
     finally { gate.Release(); }
 });
 
-const string k = "/api/integration/knowledge-files";
-app.MapPost(k, async (HttpRequest r, int chatbotId) =>
+const string knowledgeFiles = "/api/integration/knowledge-files";
+app.MapPost(knowledgeFiles, async (HttpRequest r, int chatbotId) =>
 {
     if (Bot(r, chatbotId) is null) return NoBot();
     var form = await r.ReadFormAsync();
@@ -39,9 +39,9 @@ app.MapPost(k, async (HttpRequest r, int chatbotId) =>
     using var reader = new StreamReader(file.OpenReadStream());
     return Results.Ok(Store(chatbotId, file.FileName, await reader.ReadToEndAsync(), form["sourceModule"], form["externalDocumentId"]));
 });
-app.MapGet(k, (HttpRequest r, int chatbotId) =>
+app.MapGet(knowledgeFiles, (HttpRequest r, int chatbotId) =>
     Bot(r, chatbotId) is null ? NoBot() : Results.Ok(files.Where(f => f.File.ChatbotId == chatbotId).Select(f => f.File)));
-app.MapPost(k + "/batch", (HttpRequest r, BatchUploadKnowledgeFilesRequest body) =>
+app.MapPost(knowledgeFiles + "/batch", (HttpRequest r, BatchUploadKnowledgeFilesRequest body) =>
 {
     if (Bot(r, body.ChatbotId) is null) return NoBot();
     var job = new IntegrationJobStatusResponse { JobId = Guid.NewGuid(), Status = "Completed" };
@@ -49,36 +49,36 @@ app.MapPost(k + "/batch", (HttpRequest r, BatchUploadKnowledgeFilesRequest body)
         job.Files.Add(Store(body.ChatbotId, item.FileName, Encoding.UTF8.GetString(item.Content), body.SourceModule, item.ExternalDocumentId));
     return Results.Ok(jobs[job.JobId] = job);
 });
-app.MapGet(k + "/{fileId:long}", (HttpRequest r, long fileId) =>
+app.MapGet(knowledgeFiles + "/{fileId:long}", (HttpRequest r, long fileId) =>
     FileOf(r, fileId, null) is { } f ? Results.Ok(f.File) : Fail(404, "File not found."));
-app.MapPost(k + "/{fileId:long}/sync", (HttpRequest r, long fileId, int chatbotId) =>
+app.MapPost(knowledgeFiles + "/{fileId:long}/sync", (HttpRequest r, long fileId, int chatbotId) =>
 {
     if (FileOf(r, fileId, chatbotId) is not { } f) return Fail(404, "File not found.");
     f.File.Status = SyncStatus(f.Text);
     return Results.Ok(f.File);
 });
-app.MapGet(k + "/jobs/{jobId:guid}", (Guid jobId) =>
+app.MapGet(knowledgeFiles + "/jobs/{jobId:guid}", (Guid jobId) =>
     jobs.TryGetValue(jobId, out var job) ? Results.Ok(job) : Fail(404, "Job not found."));
-app.MapDelete(k + "/{fileId:long}", (HttpRequest r, long fileId, int chatbotId, string? sourceModule) =>
+app.MapDelete(knowledgeFiles + "/{fileId:long}", (HttpRequest r, long fileId, int chatbotId, string? sourceModule) =>
     Remove(r, chatbotId, f => f.Id == fileId && (sourceModule is null || f.SourceModule == sourceModule)));
-app.MapDelete(k, (HttpRequest r, [FromBody] DeleteKnowledgeFileRequest body) =>
+app.MapDelete(knowledgeFiles, (HttpRequest r, [FromBody] DeleteKnowledgeFileRequest body) =>
     Remove(r, body.ChatbotId, f => f.ExternalDocumentId == body.ExternalDocumentId
         && (string.IsNullOrWhiteSpace(body.SourceModule) || f.SourceModule == body.SourceModule)));
-app.MapGet(k + "/chatbot", (HttpRequest r) =>
+app.MapGet(knowledgeFiles + "/chatbot", (HttpRequest r) =>
     chatbots.FirstOrDefault(b => b.UnitId == Unit(r) && b.IsActive) is { } bot ? Results.Ok(bot) : Fail(404, "The unit has no active chatbot."));
-app.MapGet(k + "/chatbots", (HttpRequest r, bool? activeOnly) =>
+app.MapGet(knowledgeFiles + "/chatbots", (HttpRequest r, bool? activeOnly) =>
     chatbots.Where(b => b.UnitId == Unit(r) && (activeOnly != true || b.IsActive)));
-app.MapGet(k + "/chatbot/{chatbotId:int}", (HttpRequest r, int chatbotId) => Bot(r, chatbotId) is { } bot ? Results.Ok(bot) : NoBot());
+app.MapGet(knowledgeFiles + "/chatbot/{chatbotId:int}", (HttpRequest r, int chatbotId) => Bot(r, chatbotId) is { } bot ? Results.Ok(bot) : NoBot());
 
-const string c = "/api/integration/chat";
-app.MapPost(c + "/sessions", (HttpRequest r, ChatSessionInitRequest body) =>
+const string chat = "/api/integration/chat";
+app.MapPost(chat + "/sessions", (HttpRequest r, ChatSessionInitRequest body) =>
 {
     if (Bot(r, body.ChatbotId) is null) return NoBot();
     var session = new ChatSessionInitResponse { ConversationId = Guid.NewGuid().ToString("N"), ChatbotId = body.ChatbotId };
     conversations.Add((session, new List<ChatMessage>()));
     return Results.Ok(session);
 });
-app.MapPost(c + "/messages", (HttpRequest r, ChatSendMessageRequest body) =>
+app.MapPost(chat + "/messages", (HttpRequest r, ChatSendMessageRequest body) =>
 {
     if (Conversation(r, body.ChatbotId, body.ConversationId) is not { } messages) return Fail(404, "Conversation not found.");
     var botFiles = files.Where(f => f.File.ChatbotId == body.ChatbotId).ToList();
@@ -89,7 +89,7 @@ app.MapPost(c + "/messages", (HttpRequest r, ChatSendMessageRequest body) =>
     messages.Add(new ChatMessage { Role = "assistant", Content = reply, CreatedAt = DateTimeOffset.UtcNow });
     return Results.Ok(new ChatSendMessageResponse { ConversationId = body.ConversationId, Reply = reply });
 });
-app.MapGet(c + "/conversations", (HttpRequest r, int chatbotId, int take, string? q) =>
+app.MapGet(chat + "/conversations", (HttpRequest r, int chatbotId, int take, string? q) =>
     Bot(r, chatbotId) is null ? NoBot() : Results.Ok(new ChatConversationHistoryResponse
     {
         Conversations = conversations.AsEnumerable().Reverse()
@@ -103,7 +103,7 @@ app.MapGet(c + "/conversations", (HttpRequest r, int chatbotId, int take, string
             })
             .OrderByDescending(s => s.LastMessageAt).Take(take).ToList(),
     }));
-app.MapGet(c + "/conversations/{conversationId}/messages", (HttpRequest r, string conversationId, int chatbotId, int take) =>
+app.MapGet(chat + "/conversations/{conversationId}/messages", (HttpRequest r, string conversationId, int chatbotId, int take) =>
     Conversation(r, chatbotId, conversationId) is { } messages
         ? Results.Ok(new ChatConversationMessagesResponse { ConversationId = conversationId, Messages = messages.TakeLast(take).ToList() })
         : Fail(404, "Conversation not found."));
